@@ -1,0 +1,8 @@
+namespace TraceCloudPlatform.External
+{
+    public enum AppCodeEnum
+    {
+        Bigdata = 0,
+        GrayUpgrade = 1
+    }
+}

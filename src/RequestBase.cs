@@ -1,0 +1,9 @@
+namespace TraceCloudPlatform.External
+{
+    public class RequestBase
+    {
+        public AppCodeEnum app_code { get; set; }
+
+        public string db_name { get; set; }
+    }
+}
