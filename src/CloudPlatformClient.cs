@@ -217,7 +217,8 @@ namespace TraceCloudPlatform.External
                         || subKeyName.IndexOf(".{ES") > 0
                         || subKeyName.IndexOf(".{EW") > 0
                         || subKeyName.IndexOf(".{WT") > 0
-                        || subKeyName.IndexOf(".{EB") > 0)
+                        || subKeyName.IndexOf(".{EB") > 0
+                        || subKeyName.IndexOf(".{BF") > 0)
                     {
                         var path = string.Format("{0}\\{1}", baseRegPath, subKeyName);
                         paths.Add(path);
