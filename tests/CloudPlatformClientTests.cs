@@ -81,7 +81,11 @@ namespace TraceCloudPlatform.External.Tests
         {
             var log = new List<string>();
             var client = new CloudPlatformClient(appCode, log.Add);
-            client.SetDebug(debug);
+            if (debug)
+            {
+                client.SetDebug(true);
+            }
+
             client.Report(new ReportRequest { db_name = dbName, db_v = "6.2.1", gray_db_v = "6.3.0", gray_flag = "1", bigdata_mv = "2.0", bigdata_nv = "2.1" });
             return log;
         }
