@@ -47,7 +47,7 @@ namespace TraceCloudPlatform.External
 
                 // 获取站点服务器地址
                 string siteUrl = this.getSiteUrl(dto.db_name);
-                string hostName = siteUrl.ToString().ToUpper().Substring(0, siteUrl.ToString().IndexOf(dto.db_name.ToUpper().Trim()));
+                string hostName = siteUrl.ToString().ToUpper().Substring(0, siteUrl.ToString().ToUpper().IndexOf(dto.db_name.ToUpper().Trim()));
                 string url = hostName + dbName + "/api/pos/GetGrantInfoSoftV2";
 
                 if (!string.IsNullOrEmpty(url))
@@ -226,6 +226,11 @@ namespace TraceCloudPlatform.External
                 }
             }
 
+            if (registryKey != null)
+            {
+                registryKey.Close();
+            }
+
             foreach (string path in paths)
             {
                 if (path.IndexOf(".{EW") > -1
@@ -235,9 +240,9 @@ namespace TraceCloudPlatform.External
                     || path.IndexOf(".{EB") > -1
                     || path.IndexOf(".{BF") > -1)
                 {
-                    var dbName = GetRegistryValue(path, "DBName").ToString();
-                    var appCode = GetRegistryValue(path, "AppCode").ToString();
-                    var installDir = GetRegistryValue(path, "RegisterInfo").ToString();
+                    var dbName = Convert.ToString(GetRegistryValue(path, "DBName"));
+                    var appCode = Convert.ToString(GetRegistryValue(path, "AppCode"));
+                    var installDir = Convert.ToString(GetRegistryValue(path, "RegisterInfo"));
 
                     if (!string.IsNullOrEmpty(appCode) &&
                         "ESHOP5,EYBABY6|EYBABY6.5,EWEIGHT5|EWEIGHT5.5|EWEIGHT5.7,ESXN6,EBEAUTY5.5,ESHOPFS5".Contains(appCode.ToUpper()) &&
@@ -274,7 +279,10 @@ namespace TraceCloudPlatform.External
             RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
             if (!string.IsNullOrEmpty(keyPath))
             {
-                return rk.OpenSubKey(keyPath);
+                using (rk)
+                {
+                    return rk.OpenSubKey(keyPath);
+                }
             }
 
             return rk;
@@ -288,8 +296,10 @@ namespace TraceCloudPlatform.External
         /// <returns></returns>
         private static object GetRegistryValue(string keyPath, string keyName)
         {
-            RegistryKey rk = GetRegistryKey(keyPath);
-            return rk.GetValue(keyName);
+            using (RegistryKey rk = GetRegistryKey(keyPath))
+            {
+                return rk != null ? rk.GetValue(keyName) : null;
+            }
         }
 
         /// <summary>
@@ -325,7 +335,10 @@ namespace TraceCloudPlatform.External
             web.ContentType = contentType;
             byte[] buffer = Encoding.UTF8.GetBytes(data);
             web.ContentLength = buffer.Length;
-            web.GetRequestStream().Write(buffer, 0, buffer.Length);
+            using (Stream requestStream = web.GetRequestStream())
+            {
+                requestStream.Write(buffer, 0, buffer.Length);
+            }
 
             HttpWebResponse response = web.GetResponse() as HttpWebResponse;
             Stream aspState = response.GetResponseStream();

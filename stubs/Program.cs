@@ -62,7 +62,7 @@ namespace TraceCloudPlatform.External.Stubs
 
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\WOW6432Node\\Site\\" + site.DBName))
             {
-                key.SetValue("WebAddress", string.Format("http://127.0.0.1:{0}/{1}/", port, site.DBName.ToUpper()));
+                key.SetValue("WebAddress", string.Format("http://127.0.0.1:{0}/{1}/", port, site.DBName.ToLower()));
             }
 
             // Mono stores key names lower-cased; a link under the installer's name lists the key as it was written.
