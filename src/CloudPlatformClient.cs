@@ -47,7 +47,7 @@ namespace TraceCloudPlatform.External
 
                 // 获取站点服务器地址
                 string siteUrl = this.getSiteUrl(dto.db_name);
-                string hostName = siteUrl.ToString().ToUpper().Substring(0, siteUrl.ToString().ToUpper().IndexOf(dto.db_name.ToUpper().Trim()));
+                string hostName = siteUrl.ToUpper().Substring(0, siteUrl.ToUpper().IndexOf(dto.db_name.ToUpper().Trim()));
                 string url = hostName + dbName + "/api/pos/GetGrantInfoSoftV2";
 
                 if (!string.IsNullOrEmpty(url))
@@ -183,7 +183,7 @@ namespace TraceCloudPlatform.External
                 byte[] inputByteArray = Encoding.UTF8.GetBytes(originalValue);
                 MemoryStream ms = new MemoryStream();
 
-                CryptoStream cs = new CryptoStream((Stream)ms, desEncrypt, CryptoStreamMode.Write);
+                CryptoStream cs = new CryptoStream(ms, desEncrypt, CryptoStreamMode.Write);
                 cs.Write(inputByteArray, 0, inputByteArray.Length);
                 cs.FlushFinalBlock();
                 cs.Close();
