@@ -166,16 +166,16 @@ namespace TraceCloudPlatform.External
         private static string DESEncrypt(string originalValue, string key)
         {
             key += "12345678";
-            string KEY_64 = key + "12345678";
+            string iv = key + "12345678";
             // 对密码进行补位[64个字符]
             key = key.Substring(0, 8);
-            KEY_64 = KEY_64.Substring(0, 8); // 添加向量
+            iv = iv.Substring(0, 8); // 添加向量
 
             try
             {
                 SymmetricAlgorithm des = new DESCryptoServiceProvider();
                 des.Key = Encoding.UTF8.GetBytes(key);
-                des.IV = Encoding.UTF8.GetBytes(KEY_64);
+                des.IV = Encoding.UTF8.GetBytes(iv);
 
                 // 建立加密对象的密钥和偏移量
                 ICryptoTransform desEncrypt = des.CreateEncryptor();
@@ -202,7 +202,7 @@ namespace TraceCloudPlatform.External
         /// <returns></returns>
         private string getSiteUrl(string databaseName)
         {
-            string siteUrl = string.Empty;
+            string siteRegPath = string.Empty;
             List<string> paths = new List<string>();
 
             // 读取注册表
@@ -242,22 +242,22 @@ namespace TraceCloudPlatform.External
                 {
                     var dbName = Convert.ToString(GetRegistryValue(path, "DBName"));
                     var appCode = Convert.ToString(GetRegistryValue(path, "AppCode"));
-                    var installDir = Convert.ToString(GetRegistryValue(path, "RegisterInfo"));
+                    var registerInfo = Convert.ToString(GetRegistryValue(path, "RegisterInfo"));
 
                     if (!string.IsNullOrEmpty(appCode) &&
                         "ESHOP5,EYBABY6|EYBABY6.5,EWEIGHT5|EWEIGHT5.5|EWEIGHT5.7,ESXN6,EBEAUTY5.5,ESHOPFS5".Contains(appCode.ToUpper()) &&
                         dbName.ToLower().Trim().Equals(databaseName.ToLower().Trim()))
                     {
-                        siteUrl = installDir;
+                        siteRegPath = registerInfo;
                         break;
                     }
                 }
             }
 
             string url = string.Empty;
-            if (!string.IsNullOrEmpty(siteUrl))
+            if (!string.IsNullOrEmpty(siteRegPath))
             {
-                string sitePath = siteUrl.Substring(19);
+                string sitePath = siteRegPath.Substring(19);
                 sitePath = sitePath.Replace("SOFTWARE", "SOFTWARE\\WOW6432Node"); //注册表路径地址
                 var webAddress = GetRegistryValue(sitePath + "\\" + databaseName, "WebAddress");
                 if (webAddress != null)
@@ -341,12 +341,12 @@ namespace TraceCloudPlatform.External
             }
 
             HttpWebResponse response = web.GetResponse() as HttpWebResponse;
-            Stream aspState = response.GetResponseStream();
+            Stream responseStream = response.GetResponseStream();
             string result = string.Empty;
 
-            using (StreamReader stream = new StreamReader(aspState, Encoding.UTF8))
+            using (StreamReader reader = new StreamReader(responseStream, Encoding.UTF8))
             {
-                result = stream.ReadToEnd();
+                result = reader.ReadToEnd();
                 if (result != null)
                 {
                     result = result.Trim('"');
